@@ -3,13 +3,15 @@
  * window; an Image-to-IPictureDisp converter for button icons; and the per-message record. The
  * record builds both its display title and its file name from AssuntoOuPadrao, so a blank subject
  * gets the same placeholder in both. Relatorio gathers warnings and created files during an export
- * and formats the warnings with a cap for display.
+ * and formats the warnings with a cap for display. Mensagens shows the message boxes, owned by
+ * that window, and Nativo declares the two user32 calls.
  */
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using WfMessageBox = System.Windows.Forms.MessageBox;
@@ -39,6 +41,33 @@ namespace TalbeRa.OfficeAddin
             // window if the foreground window changes later.
             return new JanelaDona(Nativo.GetForegroundWindow());
         }
+    }
+
+    /// <summary>As caixas de mensagem do suplemento, donas da janela em primeiro plano.</summary>
+    internal static class Mensagens
+    {
+        internal static void Erro(string titulo, string texto)
+        {
+            WfMessageBox.Show(JanelaDona.Atual(), texto, "TalbeRa PDF - " + titulo, WfButtons.OK, WfIcon.Error);
+        }
+
+        /// <summary>Só o Sim devolve true.</summary>
+        internal static bool Perguntar(string texto)
+        {
+            return WfMessageBox.Show(JanelaDona.Atual(), texto, "TalbeRa PDF", WfButtons.YesNo, WfIcon.Question) == WfResult.Yes;
+        }
+    }
+
+    /// <summary>Funções do Windows (user32).</summary>
+    internal static class Nativo
+    {
+        [DllImport("user32.dll")]
+        internal static extern IntPtr GetForegroundWindow();
+
+        /// <summary>-1 (ASFW_ANY) deixa qualquer processo trazer a sua janela para a frente.</summary>
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        internal static extern bool AllowSetForegroundWindow(int processo);
     }
 
     /// <summary>Converte Image em IPictureDisp pela AxHost.</summary>

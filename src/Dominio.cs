@@ -1,25 +1,18 @@
 /*
- * Holds the data passed between the add-in and the exporter. Preferencias carries the export
- * options that each per-program export routine reads. Documento carries the program, its COM
+ * Holds the data passed between the add-in and the exporter. ModoDeDestino and OrdemDasMensagens
+ * say where and in which order the mail conversion writes. Documento carries the program, its COM
  * object and the suggested PDF name and folder, which Exportador.Ativo fills in.
  */
 namespace TalbeRa.OfficeAddin
 {
-    /// <summary>
-    /// Preferências usadas em cada exportação.
-    /// </summary>
-    internal class Preferencias
-    {
-        public bool QualidadeMinima;     // qualidade mais econômica do exportador (tela em vez de impressão)
-        public bool IncluirPropriedades = true; // incluir título, autor e palavras-chave no PDF
+    /// <summary>Onde vão as mensagens convertidas: um PDF novo, o final de um PDF existente ou uma pasta.</summary>
+    internal enum ModoDeDestino { Novo, Adicionar, Pasta }
 
-        // Específicos de cada programa.
-        public bool WordComMarcacoes;       // exportar o documento com as marcações de revisão
-        public bool MarcadoresDeTitulos = true; // criar marcadores do PDF a partir dos títulos
-        public bool MarcasDeAcessibilidade; // marcas de estrutura do documento para acessibilidade
-        public bool ExcelSoPlanilhaAtiva = true; // false exporta a pasta inteira
-        public bool PowerPointSlidesOcultos; // exporta também os slides ocultos
-    }
+    /// <summary>
+    /// A ordem das mensagens no PDF. O número de cada valor é o índice gravado nas preferências e
+    /// o da lista da janela de configurações.
+    /// </summary>
+    internal enum OrdemDasMensagens { DataCrescente, DataDecrescente, Assunto, Remetente }
 
     /// <summary>Um programa do Office que pode exportar o arquivo aberto em PDF.</summary>
     internal enum Programa { Desconhecido, Word, Excel, PowerPoint, Outlook }

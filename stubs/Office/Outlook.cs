@@ -246,11 +246,11 @@ namespace TalbeRa.OfficeHost
         public Anexo Item(int Index) => Lista[Index - 1];
 
         /// <summary>Anexa o arquivo por valor, na posição dada ou no fim.</summary>
-        public Anexo Add(string Source, int Type, object Position, string DisplayName)
+        public Anexo Add(string Source, int Type = 1, object Position = null, string DisplayName = null)
         {
             var a = new Anexo(this, System.IO.Path.GetFileName(Source), Type, File.ReadAllBytes(Source))
             {
-                DisplayName = DisplayName,
+                DisplayName = DisplayName ?? System.IO.Path.GetFileName(Source),
                 Position = Position is int p ? p : 0,
             };
             Lista.Add(a);

@@ -271,7 +271,8 @@ namespace TalbeRa.OfficeAddin
             // outros holds paths separated by '|', with empty entries dropped, e.g. "a.pdf||b.pdf"
             // gives the list [temporary export, a.pdf, b.pdf].
             foreach (string outro in outros.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries)) lista.Add(outro);
-            TalbeRaPdf.Combinar(cli, lista, destino);
+            try { TalbeRaPdf.Combinar(cli, lista, destino); }
+            finally { Exportador.ApagarSemErro(primeiro); }
             return destino;
         }
 
@@ -437,19 +438,23 @@ namespace TalbeRa.OfficeAddin
                 dialogo.OverwritePrompt = true;
                 dialogo.InitialDirectory = doc.Pasta;
                 dialogo.FileName = doc.NomeBase + " - combinado.pdf";
-                // Cancelling here returns after the temporary export has already been written.
-                if (dialogo.ShowDialog(JanelaDona.Atual()) != DialogResult.OK) return;
+                // Cancelling here deletes the temporary export that has already been written.
+                if (dialogo.ShowDialog(JanelaDona.Atual()) != DialogResult.OK) { Exportador.ApagarSemErro(primeiro); return; }
                 destino = dialogo.FileName;
             }
-            // o destino tem que ficar fora da lista; compara os caminhos já expandidos
-            foreach (string arquivo in todos)
-                if (string.Equals(Path.GetFullPath(arquivo), Path.GetFullPath(destino), StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidOperationException("O PDF combinado não pode substituir um dos arquivos que estão sendo combinados. Escolha outro nome.");
+            // The finally deletes the temporary file even when the destination clashes or the
+            // merge throws, and Proteger shows the error; the result opens only after a
+            // successful merge.
+            try
+            {
+                // o destino tem que ficar fora da lista; compara os caminhos já expandidos
+                foreach (string arquivo in todos)
+                    if (string.Equals(Path.GetFullPath(arquivo), Path.GetFullPath(destino), StringComparison.OrdinalIgnoreCase))
+                        throw new InvalidOperationException("O PDF combinado não pode substituir um dos arquivos que estão sendo combinados. Escolha outro nome.");
 
-            // If the merge throws, the temporary file is not deleted and Proteger shows the error;
-            // the result opens only after a successful merge.
-            using (new Ocupado()) TalbeRaPdf.Combinar(cli, todos, destino);
-            Exportador.ApagarSemErro(primeiro);
+                using (new Ocupado()) TalbeRaPdf.Combinar(cli, todos, destino);
+            }
+            finally { Exportador.ApagarSemErro(primeiro); }
             TalbeRaPdf.Abrir(new[] { destino });
         }
 

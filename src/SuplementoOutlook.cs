@@ -1410,7 +1410,9 @@ namespace TalbeRa.OfficeAddin
                 {
                     // A .msg attachment is opened as a shared item and converted like a message;
                     // the finally closes it discarding changes and releases it, even after a
-                    // failure.
+                    // failure. It is converted under a new name beside the saved attachment, in
+                    // the working folder, so the .mht, .doc or .txt saved on the way never meets a
+                    // file of the user's, and the PDF is then moved to its place.
                     object msg = Com.Invocar(this.Sessao, "OpenSharedItem", anexo);
                     try
                     {
@@ -1419,7 +1421,9 @@ namespace TalbeRa.OfficeAddin
                         {
                             return bloqueio;
                         }
-                        MensagemParaPdf(msg, conv, pdf);
+                        string feito = Path.Combine(Path.GetDirectoryName(anexo), Guid.NewGuid().ToString("N") + ".pdf");
+                        MensagemParaPdf(msg, conv, feito);
+                        File.Move(feito, pdf);
                     }
                     finally
                     {
@@ -1466,6 +1470,7 @@ namespace TalbeRa.OfficeAddin
                     Com.Liberar(a);
                 }
             }
+            Com.Liberar(anexos);
             return lista;
         }
 
@@ -1722,9 +1727,15 @@ namespace TalbeRa.OfficeAddin
             {
                 if (classe == OlInspector)
                 {
-                    // An inspector yields only its current item.
-                    ItemDeEmail unico = Ler(Com.Ler(contexto, "CurrentItem"), r, null, false);
-                    if (unico != null) { itens.Add(unico); }
+                    // An inspector yields only its current item, released unless Ler keeps it
+                    // alive.
+                    object atual = Com.Ler(contexto, "CurrentItem");
+                    try
+                    {
+                        ItemDeEmail unico = Ler(atual, r, null, false);
+                        if (unico != null) { itens.Add(unico); }
+                    }
+                    finally { Soltar(atual, itens); }
                     return itens;
                 }
                 if (classe == OlExplorer)

@@ -97,6 +97,15 @@ public class OutlookTestes
             }
         }
         Assert.Equal(new[] { "Ata.pdf" }, Directory.GetFiles(pasta).Select(Path.GetFileName));
+
+        // Uma mensagem anexada vira PDF sem tocar no .mht de mesmo nome que já estava na pasta.
+        File.WriteAllText(Path.Combine(caixa, "Nota.msg"), "Subject: Nota\n\n<p>nota</p>");
+        string m4 = Apoio.Mensagem(caixa, "m4.msg", "Subject: Com nota", "<p>x</p>", "1|Nota.msg||0");
+        File.WriteAllText(Path.Combine(pasta, "Nota.mht"), "minhas notas");
+        using (var h = Apoio.Abrir("outlook", m4))
+            h.Chamar("TestarAnexosComoPdf", m4, pasta);
+        Assert.Equal("minhas notas", File.ReadAllText(Path.Combine(pasta, "Nota.mht")));
+        Assert.True(File.Exists(Path.Combine(pasta, "Nota.pdf")));
     }
 
     [Fact]

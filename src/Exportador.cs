@@ -219,12 +219,12 @@ namespace TalbeRa.OfficeAddin
         {
             // The converter is looked up before exporting, so a missing converter fails without
             // leaving a temporary file behind.
-            string cfg = null;
+            string cli = null;
             // PDF/A: o Excel exporta para um temporário e o TalbeRaPDFPro-cli.exe converte para o arquivo indicado.
             if (pdfa)
             {
-                cfg = TalbeRaPdf.AcharCli();
-                if (cfg == null)
+                cli = TalbeRaPdf.AcharCli();
+                if (cli == null)
                     throw new InvalidOperationException("Para criar PDF/A a partir do Excel é preciso o TalbeRa PDF Pro instalado (TalbeRaPDFPro-cli.exe), que não foi encontrado.");
             }
 
@@ -241,7 +241,7 @@ namespace TalbeRa.OfficeAddin
 
             // The finally deletes the temporary PDF whether or not the conversion throws.
             if (pdfa)
-                try { TalbeRaPdf.ConverterParaPdfA(cfg, origem, destino); }
+                try { TalbeRaPdf.ConverterParaPdfA(cli, origem, destino); }
                 finally { ApagarSemErro(origem); }
         }
 
@@ -296,13 +296,13 @@ namespace TalbeRa.OfficeAddin
 
             // Alternativas: para PDF/A, gravam num temporário e o CLI converte; se nenhuma criar o
             // arquivo, nada é aproveitado.
-            string cfg = null;
+            string cli = null;
             // Reaching here means both passes failed, and each added a message, so tentativas[0]
             // always exists for the message below.
             if (pdfa)
             {
-                cfg = TalbeRaPdf.AcharCli();
-                if (cfg == null)
+                cli = TalbeRaPdf.AcharCli();
+                if (cli == null)
                     throw new InvalidOperationException(
                         "O PowerPoint não conseguiu criar o PDF/A (" + tentativas[0] + ") e o TalbeRaPDFPro-cli.exe, que faria a conversão, não foi encontrado.");
             }
@@ -347,7 +347,7 @@ namespace TalbeRa.OfficeAddin
                 throw new InvalidOperationException("O PowerPoint não conseguiu criar o PDF. Tentativas: " + string.Join(" | ", tentativas.ToArray()));
 
             if (pdfa)
-                try { TalbeRaPdf.ConverterParaPdfA(cfg, origem, destino); }
+                try { TalbeRaPdf.ConverterParaPdfA(cli, origem, destino); }
                 finally { ApagarSemErro(origem); }
         }
 

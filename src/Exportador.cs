@@ -248,8 +248,8 @@ namespace TalbeRa.OfficeAddin
         internal static void ExportarPowerPoint(object apresentacao, string destino, bool pdfa, Preferencias p, bool permitirSaveAs)
         {
             int intencao = p.QualidadeMinima ? PpFixedFormatIntentScreen : PpFixedFormatIntentPrint;
-            // Slides ocultos: VARIANT_TRUE (-1) os inclui no PDF, 0 os deixa de fora.
-            int mostrarOcultos = p.PowerPointSlidesOcultos ? -1 : 0;
+            // Slides ocultos: MsoTrue os inclui no PDF, MsoFalse os deixa de fora.
+            int mostrarOcultos = p.PowerPointSlidesOcultos ? MsoTrue : MsoFalse;
             // Gathers one message per failed attempt. The final error joins them with " | ".
             var tentativas = new System.Collections.Generic.List<string>();
 

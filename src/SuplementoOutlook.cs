@@ -1093,13 +1093,13 @@ namespace TalbeRa.OfficeAddin
             TalbeRaPdf.ExecutarRoteiro(cli, r, "montar o PDF das mensagens", cancelado);
             // The existing PDF is edited as a copy in the working folder, so the original is not
             // touched until the final Substituir.
-            string given = Path.Combine(temp, "existente.pdf");
-            File.Copy(destino, given, true);
+            string existente = Path.Combine(temp, "existente.pdf");
+            File.Copy(destino, existente, true);
             // The copy's page count sets the insertion point one past the last page, for example
             // 12 pages give "at":13, so the new pages go to the end.
-            int totalAntes = TalbeRaPdf.ContarPaginas(cli, given);
+            int totalAntes = TalbeRaPdf.ContarPaginas(cli, existente);
             Roteiro juntar = new Roteiro();
-            juntar.Passo("doc_open", "\"path\":" + TalbeRaPdf.Json(given));
+            juntar.Passo("doc_open", "\"path\":" + TalbeRaPdf.Json(existente));
             // Entra no final do PDF escolhido
             juntar.Passo("page_insert_file", "\"doc\":1,\"path\":" + TalbeRaPdf.Json(novas)
                 + ",\"at\":" + (totalAntes + 1).ToString(CultureInfo.InvariantCulture));
@@ -1110,7 +1110,7 @@ namespace TalbeRa.OfficeAddin
             // file.
             juntar.Passo("doc_save", "\"doc\":1,\"full\":false");
             TalbeRaPdf.ExecutarRoteiro(cli, juntar, "acrescentar as mensagens ao PDF", cancelado);
-            Substituir(given, destino);
+            Substituir(existente, destino);
         }
 
         // Um PDF por mensagem, salvo direto na pasta (com outro nome se já houver um igual lá)
